@@ -572,6 +572,8 @@ namespace pwKeyPre
                             if (mode != pwEncrypt.encryptMode.NONE)
                             {
                                 attribute.Value = pwe.DecryptText(mode, value, ref errorMessage);
+                                if (errorMessage != "")
+                                    return false;
                                 value = attribute.Value;
                             }
                         }
@@ -608,6 +610,8 @@ namespace pwKeyPre
                             if (mode != pwEncrypt.encryptMode.NONE)
                             {
                                 tagXML.Value = pwe.DecryptText(mode, value, ref errorMessage);
+                                if (errorMessage != "")
+                                    return false;
                             }
                         }
                         RemoveAttribute(tagXML, "encrypted");
