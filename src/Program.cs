@@ -484,7 +484,7 @@ namespace pwKeyPre
 
         string ReadAttribute(XElement key, string name)
         {
-              XAttribute attribute = key.Attribute("encrypted");
+              XAttribute attribute = key.Attribute(name);
 
               if(attribute != null)
               {
