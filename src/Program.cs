@@ -527,7 +527,7 @@ namespace pwKeyPre
         {
             bool found = false;
             XName[] tags = { "key", "url", "user", "email", "pw", "note" };
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < tags.Length; i++)
             {
                 if(!found)
                 {
@@ -598,7 +598,7 @@ namespace pwKeyPre
                 pwe.userPw = userPassword;
 
                 XName[] tags = { "url", "user", "email", "pw", "note" };
-                for (int i = 0; i < 5; i++)
+                for (int i = 0; i < tags.Length; i++)
                 {
                     var contentTagsXML = m_document.Descendants(tags[i]);
                     foreach (XElement tagXML in contentTagsXML)
