@@ -645,7 +645,7 @@ namespace pwKeyPre
             }
             catch (System.Exception e)
             {
-                errorMessage = e.Message.ToString();
+                errorMessage = e.Message;
                 m_document = null;
             }
 
@@ -676,7 +676,7 @@ namespace pwKeyPre
             }
             catch (System.Exception e)
             {
-                errorMessage = e.Message.ToString();
+                errorMessage = e.Message;
                 Console.WriteLine("FATAL ERROR: " + errorMessage);
                 return false;
             }
