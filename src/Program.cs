@@ -109,9 +109,9 @@ namespace pwKeyPre
                     AES.KeySize = 256;
                     AES.BlockSize = 128;
 
-                    Rfc2898DeriveBytes some_bytes = get_derived_bytes();
-                    AES.Key = some_bytes.GetBytes(AES.KeySize / 8);
-                    AES.IV = some_bytes.GetBytes(AES.BlockSize / 8);
+                    Rfc2898DeriveBytes derived_bytes = get_derived_bytes();
+                    AES.Key = derived_bytes.GetBytes(AES.KeySize / 8);
+                    AES.IV = derived_bytes.GetBytes(AES.BlockSize / 8);
 
                     AES.Mode = CipherMode.CBC;
 
@@ -138,9 +138,9 @@ namespace pwKeyPre
                     AES.KeySize = 256;
                     AES.BlockSize = 128;
 
-                    Rfc2898DeriveBytes some_bytes = get_derived_bytes();
-                    AES.Key = some_bytes.GetBytes(AES.KeySize / 8);
-                    AES.IV = some_bytes.GetBytes(AES.BlockSize / 8);
+                    Rfc2898DeriveBytes derived_bytes = get_derived_bytes();
+                    AES.Key = derived_bytes.GetBytes(AES.KeySize / 8);
+                    AES.IV = derived_bytes.GetBytes(AES.BlockSize / 8);
 
                     AES.Mode = CipherMode.CBC;
 
